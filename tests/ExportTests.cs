@@ -79,7 +79,7 @@ public class ExportTests
         Assert.Contains( "error uploading", log );
         Assert.Single( Directory.GetFiles( Export ) );
 
-        (code, log) = Run( ( "Stores", "1" ), ( "FtpPass", "wrong" ) );
+        (code, log) = Run( ( "Stores", "2" ), ( "FtpPass", "wrong" ) );
         Assert.Equal( 255, code );
         Assert.Contains( "(530)", log );
     }
