@@ -513,7 +513,7 @@ where
                 Protocol = (Protocol)Enum.Parse( typeof( Protocol ), ConfigurationManager.AppSettings[ "FtpProtocol" ] )
             };
             if( sessionOpts.Protocol == Protocol.Sftp )
-                sessionOpts.GiveUpSecurityAndAcceptAnySshHostKey = true;
+                sessionOpts.SshHostKeyFingerprint = ConfigurationManager.AppSettings[ "FtpHostKeyFingerprint" ];
 
             using( var session = new Session() ) {
                 var uploadPath = ConfigurationManager.AppSettings[ "FtpDir" ];

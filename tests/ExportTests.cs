@@ -85,6 +85,22 @@ public class ExportTests
     }
 
     [Fact]
+    public void UploadsBySftpOnlyToTheHostWithTheSetKey() {
+        Directory.CreateDirectory( FtpDir );
+        var (code, log) = Run( ( "Stores", "2" ), ( "FtpProtocol", "Sftp" ), ( "FtpHost", "127.0.0.1:2222" ),
+            ( "FtpHostKeyFingerprint", "ssh-ed25519 255 AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA" ) );
+        Assert.Equal( 255, code );
+        Assert.Contains( "Host key could not be verified", log );
+        Assert.Empty( Directory.GetFiles( FtpDir ) );
+
+        (code, log) = Run( ( "Stores", "1" ), ( "FtpProtocol", "Sftp" ), ( "FtpHost", "127.0.0.1:2222" ),
+            ( "FtpHostKeyFingerprint", File.ReadAllText( "/tmp/exportinstacart-sftp-hostkey" ) ) );
+        Assert.Equal( 0, code );
+        Assert.Contains( "upload successful", log );
+        Assert.Single( Directory.GetFiles( FtpDir ) );
+    }
+
+    [Fact]
     public void RefusesToStart() {
         var (code, log) = Run( ( "FtpHost", "" ) );
         Assert.Equal( 255, code );

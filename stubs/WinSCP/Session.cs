@@ -1,10 +1,12 @@
 // Stand-in for the WinSCP .NET library: no registry here serves it, and its engine is a Windows program.
 // It holds only the members ExportInstacart calls and does the real transfer:
 // FTP through .NET's FtpWebRequest, SFTP through SSH.NET. HostName may carry ":port".
+// SshHostKeyFingerprint takes the SHA-256 form, "ssh-ed25519 255 <base64>"; a host with another key is refused.
 using Renci.SshNet;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 
 namespace WinSCP
@@ -17,7 +19,7 @@ namespace WinSCP
         public string UserName { get; set; }
         public string Password { get; set; }
         public Protocol Protocol { get; set; }
-        public bool GiveUpSecurityAndAcceptAnySshHostKey { get; set; }
+        public string SshHostKeyFingerprint { get; set; }
     }
 
     public class TransferOperationResult
@@ -37,7 +39,7 @@ namespace WinSCP
             if( options.Protocol == Protocol.Sftp ) {
                 var host = options.HostName.Split( ':' );
                 _sftp = new SftpClient( host[ 0 ], host.Length > 1 ? int.Parse( host[ 1 ] ) : 22, options.UserName, options.Password );
-                _sftp.HostKeyReceived += ( s, e ) => e.CanTrust = options.GiveUpSecurityAndAcceptAnySshHostKey;
+                _sftp.HostKeyReceived += ( s, e ) => e.CanTrust = options.SshHostKeyFingerprint?.Split( ' ' ).Last().TrimEnd( '=' ) == e.FingerPrintSHA256;
                 _sftp.Connect();
             } else
                 Request( "", WebRequestMethods.Ftp.PrintWorkingDirectory ).GetResponse().Dispose();
