@@ -74,8 +74,7 @@ namespace CydeRex
 			var increase = decimal.Round( _priceIncreasePercent * unitPrice, 2 );
 			var newUnitPrice = unitPrice + increase;
 			var newPriceAmt = decimal.Round( priceMult * newUnitPrice, 2 );
-			var newPriceAmtRounded = Round( newPriceAmt );
-			return newPriceAmtRounded;
+			return Round( newPriceAmt );
 		}
 
         private static void CopyToArchive( string file ) {
@@ -476,7 +475,7 @@ where
                 //export all non-HQ stores
                 var stores = cn.Query<StoreConfigPoco>( "SELECT * FROM StoreConfig WHERE SoftwareVersion<>'HQ' ORDER BY StoreId" ).ToList();
                 foreach( var s in stores )
-                    storeIds.Add( (int)s.StoreId );
+                    storeIds.Add( s.StoreId );
             }
 
             return storeIds;
@@ -499,8 +498,7 @@ where
 
         private static string GetOutputFilePath(string dir, string name, string timestamp) {
             var file = $"{name}_{timestamp}.txt";
-            var path = Path.Combine(dir, file);
-            return path;
+            return Path.Combine(dir, file);
         }
 
         private static void Upload( string priceFilePath ) {
